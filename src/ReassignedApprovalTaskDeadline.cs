@@ -16,7 +16,7 @@ namespace ReassignedApprovalTaskDeadline
     {
         private const string DeadlineAttributeNameParam = "deadlineAttributeName";
         private const string ReapprovalDaysAttributeNameParam = "reapprovalDaysAttributeName";
-        private const string CompletionStateConfig = "completionStateConfig";
+        private const string CompletionStateConfigParam = "completionStateConfig";
 
         private string _deadlineAttributeName;
         private string _reapprovalDaysAttributeName;
@@ -45,7 +45,7 @@ namespace ReassignedApprovalTaskDeadline
                 return Task.CompletedTask;
             }
 
-            if (serverActivityContext.Params.TryGetValue(CompletionStateConfig, out var completionStateConfigParam))
+            if (serverActivityContext.Params.TryGetValue(CompletionStateConfigParam, out var completionStateConfigParam))
             {
                 _completionStateConfig = GetSetOf<string>(completionStateConfigParam);
             }
