@@ -124,11 +124,11 @@ namespace ReassignedApprovalTaskDeadline
 
             // Only types listed in the config can be skipped. A task whose next state is unknown
             // or unlisted is still moved.
-            if (_completionStateConfig.TryGetValue(type.Name, out var states2))
+            if (_completionStateConfig.TryGetValue(type.Name, out var completionStates))
             {
                 var stateId = obj.GetNextTaskState();
                 var userState = states.FirstOrDefault(x => x.Id == stateId);
-                if (userState != null && states2.Contains(userState.Name))
+                if (userState != null && completionStates.Contains(userState.Name))
                 {
                     return;
                 }
