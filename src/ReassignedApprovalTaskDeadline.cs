@@ -154,9 +154,9 @@ namespace ReassignedApprovalTaskDeadline
         /// Expects a JSON object of arrays, such as {"TypeName": ["StateA", "StateB"]}. A value
         /// that is not an array throws.
         /// </summary>
-        public static Dictionary<string, List<V>> GetSetOf<V>(object var)
+        public static Dictionary<string, List<V>> GetSetOf<V>(object value)
         {
-            Dictionary<string, object> result = JObject.FromObject(var).ToObject<Dictionary<string, object>>();
+            Dictionary<string, object> result = JObject.FromObject(value).ToObject<Dictionary<string, object>>();
             var dict = new Dictionary<string, List<V>>();
             if (result != null)
             {
